@@ -150,7 +150,7 @@ namespace GetClips {
 			TreeNode tn;
 
 			switch (code) {
-			case Network.GET_DATES:
+			case Network.MSG_GET_DATES_DONE:
 				// Enable button
 				mButtonGetDates.Enabled = true;
 
@@ -173,7 +173,7 @@ namespace GetClips {
 					MessageBox.Show(data, Program.APP_NAME);
 				} // if
 				break;
-			case Network.GET_CLIPS:
+			case Network.MSG_GET_CLIPS_DONE:
 				// Show result
 				if(data == null) {
 					SetStatusMessage("Operazione completata", STATUS_INFORMATION);
@@ -190,7 +190,7 @@ namespace GetClips {
 				mButtonGetClips.Text = "Scarica clips";
 				mButtonGetDates.Enabled = true;
 				break;
-			case Network.SET_VALUE:
+			case Network.MSG_GET_CLIPS_UPDATE:
 				// STATUS_NONE changes only the text and keeps the current icon, so progress
 				// updates keep the loading image.
 				SetStatusMessage(data, STATUS_NONE);
@@ -291,7 +291,7 @@ namespace GetClips {
 					// Abort download
 					SetStatusMessage("Interruzione richiesta...", STATUS_PROGRESS);
 					// This only requests the stop. The button returns to start mode when the
-					// GET_CLIPS message arrives.
+					// MSG_GET_CLIPS_DONE message arrives.
 					mNetwork.EndGetClips();
 				} // if
 				break;

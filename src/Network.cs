@@ -18,6 +18,9 @@ namespace GetClips
         public const int MSG_GET_CLIPS_DONE = 20;
         public const int MSG_GET_CLIPS_UPDATE = 30;
 
+        // Prima pagina degli elenchi del DVR
+        public const int FIRST_PAGE = 1;
+
         // Dimensione di memoria buffer in byte
         private const int MAX_BUFFER_SIZE = 100000;
 

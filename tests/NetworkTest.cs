@@ -1,0 +1,87 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using NUnit.Framework;
+
+namespace GetClips.Tests
+{
+    [TestFixture]
+    public class NetworkTest : DvrTest
+    {
+        private List<string> mMessages;
+        private Network mNetwork;
+
+        [SetUp]
+        public void CreateNetwork()
+        {
+            mMessages = new List<string>();
+            mNetwork = new Network(OnNetworkMessage);
+        }
+
+        private void OnNetworkMessage(int code, string data)
+        {
+            lock (mMessages)
+            {
+                mMessages.Add(code + " " + data);
+            }
+        }
+
+        private string[] Downloaded()
+        {
+            return Directory.GetFiles(mClips).Select(file => Path.GetFileName(file) + ":" + new FileInfo(file).Length).OrderBy(name => name).ToArray();
+        }
+
+        private void GetClips(params string[] dates)
+        {
+            mNetwork.BeginGetClips(new ArrayList(dates));
+            WaitFor(() => { lock (mMessages) return mMessages.Any(message => message.StartsWith(Network.MSG_GET_CLIPS_DONE + " ")); });
+        }
+
+        [Test]
+        public void DownloadsFilesWithContentOfTickedDaysAndHours()
+        {
+            GetClips("20261130", "20261201_08");
+
+            CollectionAssert.AreEqual(new[] { "a.avi:3", "b.avi:4", "c.avi:5", "d.avi:6" }, Downloaded());
+            CollectionAssert.AreEqual(new[]
+            {
+                Network.MSG_GET_CLIPS_UPDATE + " Data 20261130 - Ora 08 - Scaricate 1 di 2 clips",
+                Network.MSG_GET_CLIPS_UPDATE + " Data 20261130 - Ora 08 - Scaricate 2 di 2 clips",
+                Network.MSG_GET_CLIPS_UPDATE + " Data 20261130 - Ora 09 - Scaricate 1 di 1 clips",
+                Network.MSG_GET_CLIPS_UPDATE + " Data 20261201 - Ora 08 - Scaricate 1 di 1 clips",
+                Network.MSG_GET_CLIPS_DONE + " "
+            }, mMessages);
+        }
+
+        [Test]
+        public void PicturesComeInsteadOfVideosWhenTypeIsImages()
+        {
+            mSettings.Config.TypeVid = false;
+            GetClips("20261130");
+
+            CollectionAssert.AreEqual(new[] { "p.jpg:8" }, Downloaded());
+        }
+
+        [Test]
+        public void ErrorsAreReportedWithTheirMessage()
+        {
+            mSettings.Config.Password = "wrong";
+            mNetwork.GetDates(Network.FIRST_PAGE);
+            mSettings.Config.Password = PASSWORD;
+            mNetwork.BeginGetClips(new ArrayList(new[] { "20261130" }));
+            mNetwork.EndGetClips();
+            WaitFor(() => { lock (mMessages) return mMessages.Count == 2; });
+            mDvr.Stop();
+            mNetwork.GetDates(Network.FIRST_PAGE);
+
+            CollectionAssert.AreEqual(new[]
+            {
+                Network.MSG_GET_DATES_DONE + " autenticazione non riuscita, verificare i dati di accesso",
+                Network.MSG_GET_CLIPS_DONE + " processo interrotto",
+                Network.MSG_GET_DATES_DONE + " connessione non riuscita"
+            }, mMessages);
+        }
+    }
+}

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using NUnit.Framework;
 
@@ -50,6 +51,9 @@ namespace GetClips.Tests
             mSettings.Config.TypeVid = true;
             mSettings.Config.Path = mClips;
             UseSettings(mSettings);
+
+            // I messaggi del BackgroundWorker arrivano sul thread della UI, come in FormMain
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         }
 
         [TearDown]
@@ -78,7 +82,7 @@ namespace GetClips.Tests
             while (!condition() && DateTime.Now < end)
             {
                 Application.DoEvents();
-                System.Threading.Thread.Sleep(10);
+                Thread.Sleep(10);
             }
         }
 

@@ -262,14 +262,14 @@ namespace GetClips {
 						if (index > 0) {
 							date = tn.Text.Substring(0, index);
 							// A checked day requests the whole date and ignores its hour ticks.
-							// Otherwise each checked hour is sent as date + '_' + hour. Hours of a
-							// never-expanded day are only the placeholder, which is sent too if it
-							// is ticked.
+							// Otherwise each checked hour is sent as date + '_' + hour. A day with no
+							// hours listed has only the placeholder, which is not an hour and is
+							// never sent.
 							if(tn.Checked) {
 								list.Add(date);
 							} else {
 								foreach(TreeNode node in tn.Nodes) {
-									if(node.Checked) list.Add(date + '_' + node.Text);
+									if(node.Checked && node.Text != "...") list.Add(date + '_' + node.Text);
 								} // foreach
 							} // if
 						} // if

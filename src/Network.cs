@@ -21,7 +21,7 @@ namespace GetClips
         // Prima pagina degli elenchi del DVR
         public const int FIRST_PAGE = 1;
 
-        // Dimensione di memoria buffer in byte
+        // Dimensione iniziale del buffer di memoria in byte
         private const int MAX_BUFFER_SIZE = 100000;
 
         // Percorso di storage_sdlist.htm per recuperare le variabili
@@ -210,8 +210,8 @@ namespace GetClips
                 }
             }
 
-            // Notifica di fine raccolta dati
-            if (page == total_pages)
+            // Notifica di fine raccolta dati, anche quando una pagina successiva non riesce
+            if (page >= total_pages)
             {
                 this.mOnNetworkMessage(MSG_GET_DATES_DONE,
                     this.GetStatusMessage(this.mLastStatus)
@@ -553,7 +553,7 @@ namespace GetClips
             ////////////////////////////////////////////////////////////////
             ///  Destinazione di salvataggio del file
             ////////////////////////////////////////////////////////////////
-            using (FileStream fs = new FileStream(target, FileMode.OpenOrCreate))
+            using (FileStream fs = new FileStream(target, FileMode.Create))
             {
                 // Nuova libreria per la chiamata
                 mCURL = new Easy();
@@ -633,6 +633,12 @@ namespace GetClips
         /// <param name="extraData">Parametro aggiuntivi</param>
         private static int WriteToBuffer(byte[] buf, int size, int nmemb, object extraData)
         {            
+            // Il buffer cresce con il documento
+            if (mOffset + size * nmemb > mBuffer.Length)
+            {
+                Array.Resize(ref mBuffer, mOffset + size * nmemb);
+            }
+
             Buffer.BlockCopy(buf, 0, mBuffer, mOffset, size * nmemb);
             mOffset += size * nmemb;
             return size * nmemb;

@@ -18,7 +18,7 @@ namespace GetClips.Tests
 
         protected string mClips;
         protected Settings mSettings;
-        private string mCard;
+        protected string mCard;
         protected Dvr.Server mDvr;
 
         [SetUp]
@@ -92,7 +92,7 @@ namespace GetClips.Tests
                 ?? parent.Controls.Cast<Control>().Select(Find<T>).FirstOrDefault(found => found != null);
         }
 
-        private void Clip(string path, int size)
+        protected void Clip(string path, int size)
         {
             string file = Path.Combine(mCard, path);
             Directory.CreateDirectory(Path.GetDirectoryName(file));

@@ -42,6 +42,9 @@ namespace GetClips.Tests
         [Test]
         public void DownloadsFilesWithContentOfTickedDaysAndHours()
         {
+            // Un file più lungo rimasto da prima viene sostituito per intero
+            Directory.CreateDirectory(mClips);
+            File.WriteAllBytes(Path.Combine(mClips, "a.avi"), new byte[10]);
             GetClips("20261130", "20261201_08");
 
             CollectionAssert.AreEqual(new[] { "a.avi:3", "b.avi:4", "c.avi:5", "d.avi:6" }, Downloaded());
@@ -62,6 +65,27 @@ namespace GetClips.Tests
             GetClips("20261130");
 
             CollectionAssert.AreEqual(new[] { "p.jpg:8" }, Downloaded());
+        }
+
+        [Test]
+        public void PagesLargerThanTheBufferAreRead()
+        {
+            // Un'ora di istantanee, una al secondo, in una sola pagina di oltre 100000 byte
+            for (int second = 0; second < 3600; second++)
+            {
+                Clip("Picture/20261201/08/IMG_20261201_08" + (second / 60).ToString("D2") + (second % 60).ToString("D2") + ".jpg", 1);
+            }
+            mDvr.Stop();
+            mDvr = new Dvr.Server(mCard, mSettings.Config.PortWeb, USER, PASSWORD, 3600);
+            mDvr.Start();
+            mSettings.Config.TypeVid = false;
+
+            mNetwork.BeginGetClips(new ArrayList(new[] { "20261201_08" }));
+            WaitFor(() => { lock (mMessages) return mMessages.Count > 0; });
+            mNetwork.EndGetClips();
+            WaitFor(() => { lock (mMessages) return mMessages.Any(message => message.StartsWith(Network.MSG_GET_CLIPS_DONE + " ")); });
+
+            Assert.AreEqual(Network.MSG_GET_CLIPS_UPDATE + " Data 20261201 - Ora 08 - Scaricate 1 di 3600 clips", mMessages[0]);
         }
 
         [Test]

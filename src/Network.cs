@@ -150,7 +150,7 @@ namespace GetClips
             int total_pages = 1;
 
             // Definizione totale pagine per i dati
-            if (page == 1)
+            if (page == FIRST_PAGE)
             {
                 this.mDates.Clear();
             }
@@ -223,7 +223,7 @@ namespace GetClips
         public int GetClipsHours(String date, int page)
         {
             // Definizione totale pagine per i dati
-            if (page == 1)
+            if (page == FIRST_PAGE)
             {
                 this.mHours.Clear();
             }
@@ -347,7 +347,7 @@ namespace GetClips
                     date = select;
 
                     // Recupera tutte le ore della data selezionata
-                    GetClipsHours(date, 1);
+                    GetClipsHours(date, FIRST_PAGE);
                 }
 
                 // Recupera le clips della data ricavata ora hh:MM:ss
@@ -363,7 +363,7 @@ namespace GetClips
                     int saved = 0;                    
 
                     // Recupera l'elenco dei file in una certa data e ora                    
-                    int totals = GetClipsFiles(date, hour, 1);
+                    int totals = GetClipsFiles(date, hour, FIRST_PAGE);
 
                     // Scarica ogni file nei percorsi in configurazione
                     foreach (String file in this.mFiles)
@@ -406,7 +406,7 @@ namespace GetClips
         // Recupera l'elenco dei files nel DVR
         private int GetClipsFiles(String date, String hour, int page)
         {
-            if (page == 1)
+            if (page == FIRST_PAGE)
             {
                 this.mFiles.Clear();
             }
@@ -495,7 +495,7 @@ namespace GetClips
             ///  Imposta le opzioni del client 
             ////////////////////////////////////////////////////////////////
             mCURL.SetOpt(CURLoption.CURLOPT_URL, 
-                "http://" + Program.Settings.Config.Host + (Program.Settings.Config.PortWeb != 80 ? ":" + Program.Settings.Config.PortWeb : "") + document);
+                Program.SCHEME + Program.Settings.Config.Host + (Program.Settings.Config.PortWeb != 80 ? ":" + Program.Settings.Config.PortWeb : "") + document);
             mCURL.SetOpt(CURLoption.CURLOPT_WRITEFUNCTION, callback);
             mCURL.SetOpt(CURLoption.CURLOPT_USERPWD, Program.Settings.Config.Username + ":" + Program.Settings.Config.Password);
 
@@ -565,7 +565,7 @@ namespace GetClips
                 ///  Imposta le opzioni del client per il download del file
                 ////////////////////////////////////////////////////////////////
                 mCURL.SetOpt(CURLoption.CURLOPT_URL, 
-                    "http://" + Program.Settings.Config.Host + (Program.Settings.Config.PortWeb != 80 ? ":" + Program.Settings.Config.PortWeb : "") + 
+                    Program.SCHEME + Program.Settings.Config.Host + (Program.Settings.Config.PortWeb != 80 ? ":" + Program.Settings.Config.PortWeb : "") + 
                     PATH_SDDOWNLOAD + GetClipsType() + "/" + date + "/" + hour + "/" + file);
                 mCURL.SetOpt(CURLoption.CURLOPT_WRITEDATA, fs);
                 mCURL.SetOpt(CURLoption.CURLOPT_WRITEFUNCTION, callback);

@@ -121,9 +121,8 @@ namespace GetClips {
 			mPanelStatus = new Panel();
 			mPanelStatus.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
 			mPanelStatus.Height = STATUS_BAR_HEIGHT;
-			// 380 is HEIGHT minus STATUS_BAR_HEIGHT (400 - 20), which puts the status panel on the
-			// bottom edge. The bottom anchor keeps it there on resize.
-			mPanelStatus.Top = 380;
+			// The status panel sits on the bottom edge. The bottom anchor keeps it there on resize.
+			mPanelStatus.Top = HEIGHT - STATUS_BAR_HEIGHT;
 			mPanelStatus.Width = WIDTH;
 			mPanelStatus.Controls.Add(mImageStatus);
 			mPanelStatus.Controls.Add(mLabelStatus);
@@ -158,7 +157,7 @@ namespace GetClips {
 				if(data == null) {
 					mTreeView.BeginUpdate();
 					foreach(DictionaryEntry entry in mNetwork.Dates) {
-						tn = mTreeView.Nodes.Add((String) entry.Key + " [" + (String) entry.Value + " ore]");
+						tn = mTreeView.Nodes.Add(entry.Key + " [" + entry.Value + " ore]");
 						// The placeholder child makes the day show an expand glyph before its
 						// hours are fetched. OnTreeNodeExpand replaces it.
 						tn.Nodes.Add("...");

@@ -12,7 +12,7 @@ namespace GetClips {
 		public const int DEFAULT_PORT_WEB = 80;
 		public const String DEFAULT_PATH = null;
 		public static String[] LANGUAGES = { "", "en" };
-		public static String[] LANGUAGES_ = { "Italiano", "English" };
+		public static String[] LANGUAGE_NAMES = { "Italiano", "English" };
 
 		private const String SETTINGS = "Settings";
 
@@ -70,7 +70,7 @@ namespace GetClips {
 		public sealed class Data : ConfigurationSection {
 
 			/// <summary>
-			/// The range 0..1 must stay in step with the LANGUAGES and LANGUAGES_ arrays, which
+			/// The range 0..1 must stay in step with the LANGUAGES and LANGUAGE_NAMES arrays, which
 			/// hold two entries.
 			/// </summary>
 			[ ConfigurationProperty("language", DefaultValue = DEFAULT_LANGUAGE) ]

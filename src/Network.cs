@@ -246,15 +246,14 @@ namespace GetClips
                 }
 
                 // Inizializza la lista di banca dati della pagina
-                int date_tot = 0;
                 matches = Regex.Matches(document, VAR_FOLDERS_LIST, RegexOptions.IgnoreCase);
                 if (matches.Count > 0)
                 {
                     // Primo livello
-                    String[] dates = matches[0].Value.Split(new char[] { '\"', ',' });
+                    String[] hours = matches[0].Value.Split(new char[] { '\"', ',' });
                     bool ignore_first = true;
 
-                    foreach (String date_tmp in dates)
+                    foreach (String hour in hours)
                     {
                         // Possibile elemento d'intestazione
                         if (ignore_first)
@@ -264,20 +263,19 @@ namespace GetClips
                         }
 
                         // EOL
-                        if (date_tmp == String.Empty)
+                        if (hour == String.Empty)
                         {
                             break;
                         }
 
                         // Secondo livello
-                        String[] data = date_tmp.Split(new char[] { ';' });
+                        String[] data = hour.Split(new char[] { ';' });
                         if (data.Length > 4)
                         {
                             // Per ogni file senza clips, salta
                             int tot_clips = 0;
                             if (int.TryParse(data[4], out tot_clips) && tot_clips > 0)
                             {
-                                date_tot += tot_clips;
                                 this.mHours.Add(data[0]);
                             }
                         }
@@ -433,9 +431,9 @@ namespace GetClips
                 if (matches.Count > 0)
                 {
                     // Primo livello
-                    String[] dates = matches[0].Value.Split(new char[] { '\"', ',' });
+                    String[] files = matches[0].Value.Split(new char[] { '\"', ',' });
                     Boolean ignore_first = true;
-                    foreach (String date_tmp in dates)
+                    foreach (String file in files)
                     {
                         // Possibile elemento d'intestazione
                         if (ignore_first)
@@ -445,14 +443,14 @@ namespace GetClips
                         }
 
                         // Secondo livello
-                        String[] files = date_tmp.Split(new char[] { ';' });
-                        if (files.Length > 3)
+                        String[] data = file.Split(new char[] { ';' });
+                        if (data.Length > 3)
                         {
                             // Per ogni file senza clips, salta
                             int tot_clips = 0;
-                            if (int.TryParse(files[3], out tot_clips) && tot_clips > 0)
+                            if (int.TryParse(data[3], out tot_clips) && tot_clips > 0)
                             {
-                                this.mFiles.Add(files[0]);
+                                this.mFiles.Add(data[0]);
                             }
                         }
                     }

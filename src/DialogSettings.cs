@@ -61,7 +61,7 @@ namespace GetClips
             // Intestazione
             Label lblIntestazione = new Label();
             lblIntestazione.Font = new Font(lblIntestazione.Font, FontStyle.Bold);
-            lblIntestazione.Text = "Get Clips";
+            lblIntestazione.Text = Program.APP_NAME;
             lblIntestazione.TextAlign = ContentAlignment.MiddleLeft;
                         
 
